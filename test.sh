@@ -14,7 +14,6 @@ if ! command -v pwsh >/dev/null; then
   printf '#!/bin/sh\nexec dotnet %s "$@"\n' "$dll" > /usr/local/bin/pwsh
   chmod +x /usr/local/bin/pwsh
 fi
-dotnet build -c Release src/DebugDevice.csproj
 dotnet build -c Release tests/DebugDevice.Tests.csproj
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/DebugDevice.Tests.dll -parallel none
