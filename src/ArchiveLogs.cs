@@ -36,10 +36,10 @@ namespace DebugDevice {
     public static string Redact(string text, Action check = null) {
       // Private key blocks: opening-marker-to-EOF, fail closed.
       text = Regex.Replace(text, @"-----BEGIN[^\r\n]*PRIVATE KEY-----[\s\S]*?(?:-----END[^\r\n]*PRIVATE KEY-----|\z)", "[private key withheld]");
-      var output = new List<string>(); bool nextValue = false; int line_count = 0;
-      foreach (var line0 in text.Split('\n')) {
-        if (check != null && line_count++ % 128 == 0) check();
-        var line = line0.TrimEnd('\r');
+      var output = new List<string>(); bool nextValue = false; int lineCount = 0;
+      foreach (var rawLine in text.Split('\n')) {
+        if (check != null && lineCount++ % 128 == 0) check();
+        var line = rawLine.TrimEnd('\r');
         // The line after a credential label ending in ":" or "=" is withheld because it may hold
         // the value on its own.
         if (nextValue) { output.Add("[sensitive value withheld]"); nextValue = false; continue; }
@@ -88,8 +88,8 @@ namespace DebugDevice {
         foreach (var itemValue in Values(value["entries"])) {
           var item = itemValue as Dictionary<string, object>;
           if (item == null || item.Count != 3 || !Integer(item["id"], 1999) || !Integer(item["bytes"], MaxEntry) || !(item["name"] is string) || !ids.Add(Convert.ToInt32(item["id"])) || entries.Count >= 80) throw new InvalidDataException();
-          var name0 = (string)item["name"]; if (name0.Length < 1 || name0.Length > 160 || name0.Contains("/") || name0.Contains("\\")) throw new InvalidDataException();
-          string name = unfiltered ? Content(name0) : Redact(name0, null); if (name.Length > 160) name = name.Substring(0, 160);
+          var rawName = (string)item["name"]; if (rawName.Length < 1 || rawName.Length > 160 || rawName.Contains("/") || rawName.Contains("\\")) throw new InvalidDataException();
+          string name = unfiltered ? Content(rawName) : Redact(rawName, null); if (name.Length > 160) name = name.Substring(0, 160);
           entries.Add(new Dictionary<string, object> { {"id", item["id"]}, {"name", name}, {"bytes", item["bytes"]} });
         }
         foreach (var excerptValue in Values(value["excerpts"])) {
