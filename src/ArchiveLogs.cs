@@ -77,7 +77,7 @@ namespace DebugDevice {
     public static Dictionary<string, object> Filter(Dictionary<string, object> result, bool unfiltered = false) {
       // Output that parses as version 2 is handed to StreamingLogs; any parse failure falls
       // through to version 1 handling.
-      try { var version = Json().Deserialize<Dictionary<string, object>>(Convert.ToString(result["stdout"])); if (version != null && version.ContainsKey("archive_version") && Convert.ToInt32(version["archive_version"]) == 2) return StreamingLogs.Filter(result, unfiltered); } catch { }
+      try { var parsed = Json().Deserialize<Dictionary<string, object>>(Convert.ToString(result["stdout"])); if (parsed != null && parsed.ContainsKey("archive_version") && Convert.ToInt32(parsed["archive_version"]) == 2) return StreamingLogs.Filter(result, unfiltered); } catch { }
       var output = Privacy.Result(Convert.ToInt32(result["exit_code"]), string.Empty, string.Empty, Convert.ToBoolean(result["timed_out"])); if (result.ContainsKey("cancelled")) output["cancelled"] = result["cancelled"] is bool && (bool)result["cancelled"];
       try {
         var raw = Convert.ToString(result["stdout"]); if (raw.Length > 128 * 1024) throw new InvalidDataException(); var value = Json().Deserialize<Dictionary<string, object>>(raw);
