@@ -123,15 +123,15 @@ namespace DebugDevice {
       if (count > 2000 || size > 4 * 1024 * 1024) throw new BoundException("too_large"); if ((long)offset + size != length - tail + eocd) throw new BoundException("not_zip");
       raw.Position = offset; var result = new List<Item>();
       for (int i = 0; i < count; i++) {
-        check(); byte[] h = Bytes(raw, 46); if (BitConverter.ToUInt32(h, 0) != 0x02014b50) throw new BoundException("not_zip");
-        ushort flags = BitConverter.ToUInt16(h, 8); ushort nameLength = BitConverter.ToUInt16(h, 28); ushort extraLength = BitConverter.ToUInt16(h, 30); ushort commentLength = BitConverter.ToUInt16(h, 32);
+        check(); byte[] header = Bytes(raw, 46); if (BitConverter.ToUInt32(header, 0) != 0x02014b50) throw new BoundException("not_zip");
+        ushort flags = BitConverter.ToUInt16(header, 8); ushort nameLength = BitConverter.ToUInt16(header, 28); ushort extraLength = BitConverter.ToUInt16(header, 30); ushort commentLength = BitConverter.ToUInt16(header, 32);
         // The name is read first, then extra and comment are skipped only if they stay inside the
         // directory, so a forged length cannot seek past it.
         byte[] nameBytes = Bytes(raw, nameLength); if (raw.Position + extraLength + commentLength > offset + size) throw new BoundException("not_zip"); raw.Seek(extraLength + commentLength, SeekOrigin.Current);
         // Bit 11 (2048) marks UTF-8 names and decoding throws on invalid bytes; otherwise names
         // use code page 437. Id is the directory index, which later indexes archive.Entries
         // directly.
-        result.Add(new Item { Id = i, Name = (flags & 2048) != 0 ? new UTF8Encoding(false, true).GetString(nameBytes) : Encoding.GetEncoding(437).GetString(nameBytes), Bytes = BitConverter.ToUInt32(h, 24), Attributes = BitConverter.ToUInt32(h, 38), Flags = flags, Method = BitConverter.ToUInt16(h, 10) });
+        result.Add(new Item { Id = i, Name = (flags & 2048) != 0 ? new UTF8Encoding(false, true).GetString(nameBytes) : Encoding.GetEncoding(437).GetString(nameBytes), Bytes = BitConverter.ToUInt32(header, 24), Attributes = BitConverter.ToUInt32(header, 38), Flags = flags, Method = BitConverter.ToUInt16(header, 10) });
       }
       // Every header must be consumed exactly to the directory end; the stream is rewound because
       // ZipArchive reads from the same stream afterwards.
