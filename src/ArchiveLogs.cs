@@ -182,7 +182,7 @@ namespace DebugDevice {
       // Selected entries are listed first so they survive the 80-entry cap on the listing.
       var extracted = new List<Item>(selected); foreach (var item in eligible) if (!selected.Contains(item)) extracted.Add(item);
       var entries = new List<object>();
-      foreach (var item in extracted) { if (entries.Count >= 80) break; string name = (unfiltered ? Content(item.Name.Replace('\\', '/')) : Redact(item.Name.Replace('\\', '/'))); name = name.Substring(name.LastIndexOf('/') + 1); if (name.Length > 160) name = name.Substring(0, 160); entries.Add(new Dictionary<string, object> { {"id", item.Id}, {"name", name.Length > 0 ? name : "log"}, {"bytes", item.Bytes} }); }
+      foreach (var item in extracted) { if (entries.Count >= 80) break; string name = unfiltered ? Content(item.Name.Replace('\\', '/')) : Redact(item.Name.Replace('\\', '/')); name = name.Substring(name.LastIndexOf('/') + 1); if (name.Length > 160) name = name.Substring(0, 160); entries.Add(new Dictionary<string, object> { {"id", item.Id}, {"name", name.Length > 0 ? name : "log"}, {"bytes", item.Bytes} }); }
       var summary = Empty("ok"); summary["entries"] = entries; summary["total_entries"] = central.Count; summary["skipped_entries"] = central.Count - eligible.Count; summary["truncated"] = eligible.Count > 80;
       var excerpts = (List<object>)summary["excerpts"]; int uncompressed = 0, remaining = 16000; List<string> terms = new List<string>(); if (args.ContainsKey("terms")) foreach (var item in Values(args["terms"])) terms.Add((string)item); if (terms.Count == 0) terms.AddRange(new[] { "error", "fail", "exception", "warning", "timeout", "错误", "失败" });
       using (var archive = new ZipArchive(raw, ZipArchiveMode.Read, true)) {
