@@ -12,7 +12,7 @@ namespace DebugDevice.Tests {
       var args = new Dictionary<string, object> { { "path", path } }; if (key != null) args[key] = value; return args;
     }
 
-    static byte[] Zip(params string[] namesAndTexts) {
+    internal static byte[] Zip(params string[] namesAndTexts) {
       using (var memory = new MemoryStream()) {
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
           for (int i = 0; i < namesAndTexts.Length; i += 2)

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Text;
 using Xunit;
 
 namespace DebugDevice.Tests {
@@ -37,11 +35,7 @@ namespace DebugDevice.Tests {
       var relative = "C:/" + Guid.NewGuid().ToString("N") + "/logs.zip";
       var path = Path.Combine(Folder, relative);
       Directory.CreateDirectory(Path.GetDirectoryName(path));
-      using (var zip = ZipFile.Open(path, ZipArchiveMode.Create)) {
-        Add(zip, "app.log", "starting\nERROR cannot reach 10.20.30.40\npassword: x\ndone\n");
-        Add(zip, "data.csv", "a,b\n1,2\n");
-        Add(zip, "picture.png", "\u0089PNG");
-      }
+      File.WriteAllBytes(path, ArchiveLogsTests.Zip("app.log", "starting\nERROR cannot reach 10.20.30.40\npassword: x\ndone\n", "data.csv", "a,b\n1,2\n", "picture.png", "\u0089PNG"));
       string output;
       Assert.Equal(0, Run(out output, "--read-log-archive", relative, "error"));
       Assert.Contains("\"status\":\"ok\"", output);
@@ -53,10 +47,6 @@ namespace DebugDevice.Tests {
       Assert.Equal(1, Run(out output, "--read-log-archive", relative.Replace("logs.zip", "missing.zip")));
       Assert.Contains("\"status\":\"not_found\"", output);
       Assert.Equal(2, Run(out output, "--read-log-archive", "logs/app.zip"));
-    }
-
-    static void Add(ZipArchive zip, string name, string text) {
-      using (var stream = zip.CreateEntry(name).Open()) { var bytes = Encoding.UTF8.GetBytes(text); stream.Write(bytes, 0, bytes.Length); }
     }
   }
 }
